@@ -1,0 +1,9 @@
+using System;
+
+namespace JalneTix.Models
+{
+    public class ErrorViewModel
+    {
+        public String RequestId { get; set; }
+    }
+}

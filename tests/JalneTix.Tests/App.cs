@@ -1,0 +1,47 @@
+using JalneTix.Services;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+namespace JalneTix.Tests
+{
+    /// <summary>
+    /// The program as it starts, over the MariaDB and NHSO stand-in that the README's test command starts.
+    /// </summary>
+    public class App : WebApplicationFactory<Program>
+    {
+        public IDbConnect Db => Services.GetRequiredService<IDbConnect>();
+        public INHSOWebService Nhso => Services.GetRequiredService<INHSOWebService>();
+
+        public static String Id() => Guid.NewGuid().ToString("N")[..10];
+
+        public void Sql(String sql, params object[] values)
+        {
+            MySqlHelper.ExecuteNonQuery(Services.GetRequiredService<IConfiguration>().GetConnectionString("hos"), sql, values.Select((v, i) => new MySqlParameter("@" + i, v)).ToArray());
+        }
+
+        public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+        /// <summary>
+        /// A client signed in as a new user row whose full name is fullname.
+        /// </summary>
+        public async Task<HttpClient> SignIn(String fullname = "Test User")
+        {
+            String user = Id();
+            Sql("INSERT INTO hos.users VALUES (@0, 'secret', @1)", user, fullname);
+            HttpClient client = Client();
+            await client.PostAsync("/Account/Login", Form(("username", user), ("password", "secret")));
+            return client;
+        }
+
+        public static FormUrlEncodedContent Form(params (String, String)[] fields)
+        {
+            return new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<String, String>(f.Item1, f.Item2)));
+        }
+    }
+
+    [CollectionDefinition("app")]
+    public class AppCollection : ICollectionFixture<App> { }
+}
