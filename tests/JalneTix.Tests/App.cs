@@ -36,6 +36,20 @@ namespace JalneTix.Tests
             return client;
         }
 
+        /// <summary>
+        /// An order of the opd or pcu source on regdate, a drug line a code, each priced 10, for a patient with cardid.
+        /// </summary>
+        public void Order(String source, String hn, String orderno, String regdate, String cardid, params String[] drugs)
+        {
+            Sql($"INSERT INTO {source}.{source} (regdate, hn, frequency, fullname, pcucode) VALUES (@0, @1, 1, 'Somsri Rakdee', '11111')", regdate, hn);
+            Sql($"INSERT INTO {source}.order_{source} (regdate, hn, frequency, orderno) VALUES (@0, @1, 1, @2)", regdate, hn, orderno);
+            foreach (String drug in drugs)
+            {
+                Sql($"INSERT INTO {source}.drug_order_{source} (regdate, hn, frequency, orderno, codedrug, namedrug, item_usage, amount, price) VALUES (@0, @1, 1, @2, @3, 'Paracetamol', 'once a day', 1, 10)", regdate, hn, orderno, drug);
+            }
+            Sql("INSERT IGNORE INTO pt.pt (hn, cardid, ptfname, ptlname) VALUES (@0, @1, 'Somsri', 'Rakdee')", hn, cardid);
+        }
+
         public static FormUrlEncodedContent Form(params (String, String)[] fields)
         {
             return new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<String, String>(f.Item1, f.Item2)));
