@@ -1,3 +1,4 @@
+using System.Data;
 using JalneTix.Services;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -17,9 +18,9 @@ namespace JalneTix.Tests
 
         public static String Id() => Guid.NewGuid().ToString("N")[..10];
 
-        public void Sql(String sql, params object[] values)
+        public DataSet Sql(String sql, params object[] values)
         {
-            MySqlHelper.ExecuteNonQuery(Services.GetRequiredService<IConfiguration>().GetConnectionString("hos"), sql, values.Select((v, i) => new MySqlParameter("@" + i, v)).ToArray());
+            return MySqlHelper.ExecuteDataset(Services.GetRequiredService<IConfiguration>().GetConnectionString("hos"), sql, values.Select((v, i) => new MySqlParameter("@" + i, v)).ToArray());
         }
 
         public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
