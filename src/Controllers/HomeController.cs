@@ -85,12 +85,16 @@ namespace JalneTix.Controllers
             return View();
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult DeleteStore(String storeId)
         {
             _condb.ExcuteSQL("DELETE FROM hos.`drug_store` WHERE `code` = '" + Esc(storeId) + "'");
             return RedirectToAction("Setting");
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult SaveStore(StoreDrug data)
         {
             String sql = "INSERT INTO `hos`.`drug_store`(`code`, `name`, `address`, `email`, `phone`, `tambon`, `amphur`, `province`, `zipcode`, `user_contact`) VALUES ('" + Esc(data.StoreId) + "', '" + Esc(data.StoreName) + "', '" + Esc(data.Address) + "', '" + Esc(data.Email) + "', '" + Esc(data.Phone) + "', '" + Esc(data.Tambon) + "', '" + Esc(data.Amphur) + "', '" + Esc(data.Province) + "', '" + Esc(data.ZipCode) + "', '" + Esc(data.UserContact) + "')";
@@ -140,6 +144,8 @@ namespace JalneTix.Controllers
 
             return View();
         }
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult SendOrder(String hn, String orderno, String storecode)
         {
             _logger.LogInformation("Send order : " + hn + "," + orderno + "," + storecode);

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Text.RegularExpressions;
 using JalneTix.Services;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -49,6 +50,15 @@ namespace JalneTix.Tests
                 Sql($"INSERT INTO {source}.drug_order_{source} (regdate, hn, frequency, orderno, codedrug, namedrug, item_usage, amount, price) VALUES (@0, @1, 1, @2, @3, 'Paracetamol', 'once a day', 1, 10)", regdate, hn, orderno, drug);
             }
             Sql("INSERT IGNORE INTO pt.pt (hn, cardid, ptfname, ptlname) VALUES (@0, @1, 'Somsri', 'Rakdee')", hn, cardid);
+        }
+
+        /// <summary>
+        /// A form post with the anti-forgery token of the client's Setting page, as the program's own forms send it.
+        /// </summary>
+        public static async Task<HttpResponseMessage> Post(HttpClient client, String url, params (String, String)[] fields)
+        {
+            String token = Regex.Match(await client.GetStringAsync("/Home/Setting"), "__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)").Groups[1].Value;
+            return await client.PostAsync(url, Form(fields.Append(("__RequestVerificationToken", token)).ToArray()));
         }
 
         public static FormUrlEncodedContent Form(params (String, String)[] fields)

@@ -38,7 +38,10 @@ namespace JalneTix.Tests
             _app.Order("opd", hn, "S" + hn, "2021-03-05", "1-2345-67890-12-3", "D1", "D2");
             _app.Order("opd", refused, "S" + refused, "2021-03-05", null, "D1");
 
-            HttpResponseMessage sent = await client.GetAsync($"/Home/SendOrder?hn={hn}&orderno=S{hn}&storecode={_store}");
+            await client.GetAsync($"/Home/SendOrder?hn={hn}&orderno=S{hn}&storecode={_store}");
+            Assert.Empty(Logs("S" + hn).Rows);
+
+            HttpResponseMessage sent = await App.Post(client, "/Home/SendOrder", ("hn", hn), ("orderno", "S" + hn), ("storecode", _store));
 
             Assert.Equal("/Home/SendSuccess", sent.Headers.Location.OriginalString);
             DataRow log = Logs("S" + hn).Rows[0];
@@ -50,7 +53,7 @@ namespace JalneTix.Tests
             Assert.Equal("1234567890123", (String)order["pid"]);
             Assert.Equal(2, order["drug"].Count());
 
-            HttpResponseMessage back = await client.GetAsync($"/Home/SendOrder?hn={refused}&orderno=S{refused}&storecode={_store}");
+            HttpResponseMessage back = await App.Post(client, "/Home/SendOrder", ("hn", refused), ("orderno", "S" + refused), ("storecode", _store));
 
             Assert.Equal($"/Home/OrderInfo?hn={refused}&orderno=S{refused}", back.Headers.Location.OriginalString);
             Assert.Empty(Logs("S" + refused).Rows);
@@ -87,7 +90,7 @@ namespace JalneTix.Tests
             foreach (String hn in new[] { dispensed, waiting })
             {
                 _app.Order("opd", hn, "U" + hn, "2021-03-05", "1234567890123", "D1");
-                await client.GetAsync($"/Home/SendOrder?hn={hn}&orderno=U{hn}&storecode={_store}");
+                await App.Post(client, "/Home/SendOrder", ("hn", hn), ("orderno", "U" + hn), ("storecode", _store));
             }
             String nhso = _app.Services.GetRequiredService<IConfiguration>()["Nhso:BaseUrl"];
             await new HttpClient().PostAsync(nhso + "dispense/U" + dispensed, null);
@@ -126,7 +129,7 @@ namespace JalneTix.Tests
         {
             HttpClient client = await _app.SignIn();
 
-            HttpResponseMessage error = await client.GetAsync("/Home/SendOrder?hn=none&orderno=none&storecode=" + _store);
+            HttpResponseMessage error = await App.Post(client, "/Home/SendOrder", ("hn", "none"), ("orderno", "none"), ("storecode", _store));
 
             Assert.Equal(HttpStatusCode.InternalServerError, error.StatusCode);
             Assert.Matches("Request ID: <code>[^<]+</code>", await error.Content.ReadAsStringAsync());

@@ -18,12 +18,14 @@ namespace JalneTix.Tests
             HttpClient client = await _app.SignIn();
             String code = App.Id();
 
-            await client.PostAsync("/Home/SaveStore", App.Form(("StoreId", code), ("StoreName", "O'Neil Pharmacy"), ("Province", "Bangkok")));
+            await client.GetAsync("/Home/SaveStore?StoreName=Other&StoreId=" + code);
+            Assert.Null(_app.Db.GetDurgStoreName(code));
+            await App.Post(client, "/Home/SaveStore", ("StoreId", code), ("StoreName", "O'Neil Pharmacy"), ("Province", "Bangkok"));
 
             Assert.Equal("O'Neil Pharmacy", _app.Db.GetDurgStoreName(code));
             String page = await client.GetStringAsync("/Home/Setting");
             Assert.Contains("O&#x27;Neil Pharmacy", page);
-            Assert.Contains("/Home/DeleteStore?storeId=" + code, page);
+            Assert.Contains("<input type=\"hidden\" name=\"storeId\" value=\"" + code + "\" />", page);
         }
 
         [Fact]
@@ -34,6 +36,8 @@ namespace JalneTix.Tests
             _app.Sql("INSERT INTO hos.drug_store (code, name) VALUES (@0, 'Gone Pharmacy')", code);
 
             await client.GetAsync("/Home/DeleteStore?storeId=" + code);
+            Assert.Equal("Gone Pharmacy", _app.Db.GetDurgStoreName(code));
+            await App.Post(client, "/Home/DeleteStore", ("storeId", code));
 
             Assert.Null(_app.Db.GetDurgStoreName(code));
             Assert.DoesNotContain(code, await client.GetStringAsync("/Home/Setting"));
