@@ -121,8 +121,8 @@ namespace JalneTix.Controllers
             ViewData["info"] = dt;
             // Drug lines come from both sources. tmt_code is looked up per drug code and is null
             // when the item is not in itemlist.
-            DataTable dt2 = _condb.GetData("SELECT (select i.tmt_code from hos.itemlist i where i.itemcode = codedrug)'tmt_code',codedrug,namedrug,amount,price,doctor FROM opd.`drug_order_opd` WHERE hn = '" + Esc(hn) + "' and orderno = '" + Esc(orderno) + "' UNION SELECT (select i.tmt_code from hos.itemlist i where i.itemcode = codedrug)'tmt_code',codedrug,namedrug,amount,price,doctor FROM pcu.drug_order_pcu WHERE hn = '" + Esc(hn) + "' and orderno = '" + Esc(orderno) + "'");
-            ViewData["drug"] = dt2;
+            DataTable dtdrug = _condb.GetData("SELECT (select i.tmt_code from hos.itemlist i where i.itemcode = codedrug)'tmt_code',codedrug,namedrug,amount,price,doctor FROM opd.`drug_order_opd` WHERE hn = '" + Esc(hn) + "' and orderno = '" + Esc(orderno) + "' UNION SELECT (select i.tmt_code from hos.itemlist i where i.itemcode = codedrug)'tmt_code',codedrug,namedrug,amount,price,doctor FROM pcu.drug_order_pcu WHERE hn = '" + Esc(hn) + "' and orderno = '" + Esc(orderno) + "'");
+            ViewData["drug"] = dtdrug;
             // Only stores with active = '1' are offered for sending.
             DataTable dtstore = _condb.GetData("SELECT `code`,`name` FROM hos.`drug_store` WHERE active = '1'");
             ViewData["store"] = dtstore;
@@ -137,8 +137,8 @@ namespace JalneTix.Controllers
             ViewData["info"] = dt;
             // This differs from OrderInfo only in that it also returns item_usage for each drug
             // line.
-            DataTable dt2 = _condb.GetData("SELECT (select i.tmt_code from hos.itemlist i where i.itemcode = codedrug)'tmt_code',codedrug,namedrug,item_usage,amount,price,doctor FROM opd.`drug_order_opd` WHERE hn = '" + Esc(hn) + "' and orderno = '" + Esc(orderno) + "' UNION SELECT (select i.tmt_code from hos.itemlist i where i.itemcode = codedrug)'tmt_code',codedrug,namedrug,item_usage,amount,price,doctor FROM pcu.drug_order_pcu WHERE hn = '" + Esc(hn) + "' and orderno = '" + Esc(orderno) + "'");
-            ViewData["drug"] = dt2;
+            DataTable dtdrug = _condb.GetData("SELECT (select i.tmt_code from hos.itemlist i where i.itemcode = codedrug)'tmt_code',codedrug,namedrug,item_usage,amount,price,doctor FROM opd.`drug_order_opd` WHERE hn = '" + Esc(hn) + "' and orderno = '" + Esc(orderno) + "' UNION SELECT (select i.tmt_code from hos.itemlist i where i.itemcode = codedrug)'tmt_code',codedrug,namedrug,item_usage,amount,price,doctor FROM pcu.drug_order_pcu WHERE hn = '" + Esc(hn) + "' and orderno = '" + Esc(orderno) + "'");
+            ViewData["drug"] = dtdrug;
             DataTable dtstore = _condb.GetData("SELECT `code`,`name` FROM hos.`drug_store` WHERE active = '1'");
             ViewData["store"] = dtstore;
 
@@ -170,10 +170,10 @@ namespace JalneTix.Controllers
 
             // Every drug line of the order is sent, and only lines from the opd source are
             // included.
-            DataTable dwit =_condb.GetData(sqlDrug);
+            DataTable dtdrug =_condb.GetData(sqlDrug);
             //sendorder oncloud
 
-            String rp = _nhso.SendOrder(dt,dwit);
+            String rp = _nhso.SendOrder(dt,dtdrug);
             _logger.LogInformation("body:" + rp);
             //result > status code 
             JObject jd = JObject.Parse(rp);
@@ -236,11 +236,11 @@ namespace JalneTix.Controllers
              //get drug list
             String sqlDrug = "SELECT l.tmt_code,'TPU' AS 'tmt_type',d.codedrug 'drug_code',d.namedrug 'drug_name',d.seq 'drug_label_no',d.amount 'dispense_qty',l.UnitName 'dispense_unit',d.item_usage 'drug_usage','1' AS 'dispense_time',d.doctor 'dispense_doctor','' AS 'dispense_clinic','' AS 'trade_name','' AS 'warning' FROM opd.drug_order_opd d LEFT JOIN hos.itemlist l ON d.codedrug=l.itemcode WHERE d.hn = '" + Esc(data.hn) + "' and d.orderno = '" + Esc(data.orderno) + "' and d.codedrug in (" + inloop + ") UNION SELECT l.tmt_code,'TPU' AS 'tmt_type',d.codedrug 'drug_code',d.namedrug 'drug_name',d.seq 'drug_label_no',d.amount 'dispense_qty',l.UnitName 'dispense_unit',d.item_usage 'drug_usage','1' AS 'dispense_time',d.doctor 'dispense_doctor','' AS 'dispense_clinic','' AS 'trade_name','' AS 'warning' FROM pcu.drug_order_pcu d LEFT JOIN hos.itemlist l ON d.codedrug=l.itemcode WHERE d.hn = '" + Esc(data.hn) + "' and d.orderno = '" + Esc(data.orderno) + "' and d.codedrug in (" + inloop + ")";
 
-            DataTable dwit =_condb.GetData(sqlDrug);
+            DataTable dtdrug =_condb.GetData(sqlDrug);
             //sendorder oncloud
             
 
-            String rp = _nhso.SendOrder(dt,dwit);
+            String rp = _nhso.SendOrder(dt,dtdrug);
             _logger.LogInformation("body:" + rp);
             //result > status code 
             JObject jd = JObject.Parse(rp);
